@@ -165,10 +165,10 @@ namespace SerialBridge
                 throw JsonRpcException.InvalidParams("Missing/invalid 'filters' parameter.");
             }
 
-            var filterList = filters.Select(filter => new UsbDeviceDescriptor(filter)).ToList();
+            var filterList = filters.Select(filter => new COMScanFilter(filter)).ToList();
             // Each descriptor is checked before any device lookup, so one bad filter rejects the
             // whole request.
-            if (filterList.Any(filter => filter.IsBlank()))
+            if (filterList.Any(filter => filter.IsEmpty))
             {
                 throw JsonRpcException.InvalidParams("Filter values must be in 0..65535");
             }
@@ -177,7 +177,7 @@ namespace SerialBridge
             {
                 // Only the first matching port per filter is reported, so one filter yields at
                 // most one peripheral.
-                var item = UsbSerialPort.GetFirstPort(filter.VendorId, filter.PID);
+                var item = UsbSerialPort.GetFirstPort(filter.VID, filter.PID);
                 if (item != null)
                 {
                     int comNumber = 0;

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
-using YYQOXRE4OP9FVNSyeX;
+using Strings;
 
 namespace scratch_link
 {
