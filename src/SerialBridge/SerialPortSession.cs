@@ -453,8 +453,9 @@ namespace SerialBridge
             {
                 try
                 {
-                    // Cancelling the token ends the await with OperationCanceledException. A read
-                    // of zero bytes is normal after the read timeout and just loops again.
+                    // Cancelling the token ends the await with OperationCanceledException. After
+                    // the read timeout a read gives zero bytes (Windows) or throws TimeoutException
+                    // (Mono), and either just loops again.
                     var len = await this.stream.ReadAsync(buffer, 0, buffer.Length, token);
                     if (len > 0)
                     {
@@ -462,6 +463,9 @@ namespace SerialBridge
                         Buffer.BlockCopy(buffer, 0, data, 0, len);
                         this.SerialDataReceived?.Invoke(this, data);
                     }
+                }
+                catch (TimeoutException)
+                {
                 }
                 catch (OperationCanceledException)
                 {
@@ -619,9 +623,8 @@ namespace SerialBridge
                         if (name.IndexOf("(" + comPortName + ")", StringComparison.OrdinalIgnoreCase) < 0) continue;
 
                         var status = device["ConfigManagerErrorCode"]?.ToString() ?? "";
-                        // The error code is matched as text, so any code containing the digit 0
-                        // counts as registered, not only a code of exactly 0.
-                        if (status.IndexOf("0", StringComparison.OrdinalIgnoreCase) >= 0)
+                        // Only an error code of exactly 0 means a working device.
+                        if (status == "0")
                         {
                             return true;
                         }
