@@ -48,6 +48,7 @@ namespace scratch_link.Tests
                 Thread.Sleep(1200);
                 client.Call("write", new { message = Convert.ToBase64String(Encoding.UTF8.GetBytes("again")), encoding = "base64" });
                 Assert.Equal("again", Received(client, 5));
+                Assert.Equal(-32602, (int)client.Call("write", new { message = "6869", encoding = "hex" })["error"]["#15422"]);
 
                 Assert.Equal("device_already_opened", (string)client.Call("discover", new { filters = new[] { new { vid = "1A86" } } })["error"]["#15434"]);
 
