@@ -134,7 +134,7 @@ namespace Fleck
         {
             var head = new StringBuilder();
             var one = new byte[1];
-            while (!head.ToString().EndsWith("\r\n\r\n"))
+            while (head.Length < 4 || head.ToString(head.Length - 4, 4) != "\r\n\r\n")
             {
                 if (await stream.ReadAsync(one, 0, 1) == 0)
                 {
