@@ -236,6 +236,8 @@ namespace SerialBridge
                     this.comPort = new SerialPort(name, (int)baudRate, Parity.None, 8, StopBits.One)
                     {
                         Handshake = Handshake.None,
+                        DtrEnable = dtr ?? false,
+                        RtsEnable = rts ?? false,
                         ReadTimeout = 500,
                         WriteTimeout = 2000
                     };
@@ -304,6 +306,8 @@ namespace SerialBridge
             catch (Exception ex)
             {
                 Logger.Add($"{tag} err=" + ex.Message);
+                // A connect that fails part way releases what it opened, such as the handle.
+                ClosePort();
                 throw;
             }
         }
@@ -475,6 +479,14 @@ namespace SerialBridge
                 {
                     break;
                 }
+                catch (Exception ex)
+                {
+                    // A read error, such as an unplugged device, ends reading and clears isReading,
+                    // so a later startNotifications starts it again.
+                    Logger.Add("evt=serial.read err=" + ex.Message);
+                    this.isReading = false;
+                    break;
+                }
             }
         }
 
@@ -507,7 +519,16 @@ namespace SerialBridge
                         continue;
                     }
 
-                    await this.stream.WriteAsync(data, 0, data.Length, token);
+                    try
+                    {
+                        await this.stream.WriteAsync(data, 0, data.Length, token);
+                    }
+                    catch (Exception ex) when (ex is IOException || ex is TimeoutException)
+                    {
+                        // A failed or timed-out write loses only its own buffer; the pump goes on
+                        // with the next one.
+                        Logger.Add("evt=serial.write err=" + ex.Message);
+                    }
                 }
             }
             catch (ObjectDisposedException)

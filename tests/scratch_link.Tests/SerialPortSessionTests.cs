@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -77,6 +78,82 @@ namespace scratch_link.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("WMI_STUB_FILE", wmiFile);
+            }
+        }
+
+        [Fact]
+        public void Connect_SetsTheRequestedControlLines()
+        {
+            using (var client = RpcClient.Connect("/serialport"))
+            {
+                Assert.Null(client.Call("connect", new { name = "/tmp/scratch_link-ttyV0", dtr = true, rts = false })["error"]);
+                Assert.Equal(TIOCM_DTR, ModemLines() & (TIOCM_DTR | TIOCM_RTS));
+            }
+        }
+
+        [Fact]
+        public void Write_AfterATimedOutWrite_StillReachesTheDevice()
+        {
+            int device = int.Parse(Environment.GetEnvironmentVariable("DEVICE_PID"));
+            using (var client = RpcClient.Connect("/serialport"))
+            {
+                client.Call("connect", new { name = "/tmp/scratch_link-ttyV0" });
+                client.Call("startNotifications");
+
+                // A paused device stops taking bytes, so a write larger than the terminal's buffer
+                // runs past the 2000 ms write timeout.
+                kill(device, SIGSTOP);
+                try
+                {
+                    Assert.Equal(200000, (int)client.Call("write", new { message = new string('A', 200000) })["result"]);
+                    Thread.Sleep(4000);
+                }
+                finally
+                {
+                    kill(device, SIGCONT);
+                }
+
+                client.Call("write", new { message = "after" });
+                var text = new StringBuilder();
+                while (!text.ToString().EndsWith("after"))
+                {
+                    var data = client.Notification("didReceiveData");
+                    Assert.NotNull(data);
+                    text.Append(Encoding.UTF8.GetString(data["data"].Select(b => byte.Parse((string)b)).ToArray()));
+                }
+            }
+        }
+
+        private const int TIOCM_DTR = 0x002, TIOCM_RTS = 0x004, SIGCONT = 18, SIGSTOP = 19;
+
+        [DllImport("libc")]
+        private static extern int kill(int pid, int signal);
+
+        // "__Internal" looks the names up in the whole process, so ioctl is the shim's.
+        [DllImport("__Internal")]
+        private static extern int open(string path, int flags);
+
+        [DllImport("__Internal")]
+        private static extern int ioctl(int fd, UIntPtr request, out int lines);
+
+        [DllImport("__Internal")]
+        private static extern int close(int fd);
+
+        /// <summary>
+        /// The device's modem lines as the ioctl shim holds them; it answers for any file that
+        /// refuses modem-line requests, /dev/null too.
+        /// </summary>
+        private static int ModemLines()
+        {
+            int fd = open("/dev/null", 0);
+            try
+            {
+                Assert.Equal(0, ioctl(fd, (UIntPtr)0x5415u, out int lines));
+                return lines;
+            }
+            finally
+            {
+                close(fd);
             }
         }
 
