@@ -88,10 +88,10 @@ namespace scratch_link
                 _messageQueue.Clear();
                 
                 // 清除FormAIChat中的引用
-                if (_formAIChat != null)
+                if (_formAIChat != null && _formAIChat.AISession == this)
                 {
-                    // _formAIChat is static and shared by every session, so this detaches the form
-                    // from whichever session it holds now, not only from this one.
+                    // _formAIChat is static and shared by every session, so the form is detached
+                    // only when it holds this session.
                     _formAIChat.SetAISession(null);
                 }
             }

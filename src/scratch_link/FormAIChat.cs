@@ -21,6 +21,8 @@ namespace scratch_link
       this.InitializeComponent();
     }
 
+    public AISession AISession => this.aiSession;
+
     public void SetAISession(AISession session)
     {
       this.aiSession = session;
