@@ -117,9 +117,7 @@ namespace scratch_link.Tests
                 var text = new StringBuilder();
                 while (!text.ToString().EndsWith("after"))
                 {
-                    var data = client.Notification("didReceiveData");
-                    Assert.NotNull(data);
-                    text.Append(Encoding.UTF8.GetString(data["data"].Select(b => byte.Parse((string)b)).ToArray()));
+                    text.Append(Received(client, 1));
                 }
             }
         }
