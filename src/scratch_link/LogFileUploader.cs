@@ -1,57 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Strings;
-using log4net;
-
-namespace JsonRpcConverters
-{
-    internal class JsonRpcExceptionConverter : JsonConverter
-	{
-		public override bool CanConvert(Type objectType)
-		{
-			return objectType == typeof(scratch_link.JsonRpcException);
-		}
-
-		public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
-		{
-			scratch_link.JsonRpcException ex = (scratch_link.JsonRpcException)value;
-			writer.WriteStartObject();
-			writer.WritePropertyName(StringTable.FOOLzSYTZ7(15422));
-			writer.WriteValue(ex.Code);
-			writer.WritePropertyName(StringTable.FOOLzSYTZ7(1830));
-			writer.WriteValue(ex.Message);
-			// Data is left out entirely when null rather than written as a JSON null.
-			if (ex.JsonRpcData != null)
-			{
-				writer.WritePropertyName(StringTable.FOOLzSYTZ7(15434));
-				writer.WriteValue(ex.JsonRpcData);
-			}
-			writer.WriteEndObject();
-		}
-
-		public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
-		{
-			JObject jobject = JObject.Load(reader);
-			// A missing "code" or "message" property gives a null token here, so reading throws
-			// instead of returning a partial exception.
-			int code = jobject[StringTable.FOOLzSYTZ7(15422)].ToObject<int>();
-			string message = jobject[StringTable.FOOLzSYTZ7(1830)].ToString();
-			JToken jtoken;
-			// Data is optional; an object or array value comes back as its JSON text, not as a
-			// structured value.
-			return new scratch_link.JsonRpcException(code, message, jobject.TryGetValue(StringTable.FOOLzSYTZ7(15434), out jtoken) ? jtoken.ToString() : null);
-		}
-	}
-}
 
 namespace scratch_link
 {
@@ -169,28 +122,4 @@ namespace scratch_link
         }
     }
 
-}
-namespace scratch_link
-{
-	public class Logger
-	{
-		public static void Add(string info)
-		{
-			if (Logger.logger.IsInfoEnabled)
-			{
-				Logger.logger.Info(info);
-			}
-		}
-
-		public static void SetLog4NetConfiguration()
-		{
-			// Until this runs, log4net has no appenders, so Add writes nothing. The path is based
-			// on the application directory, not the working directory.
-			log4net.Config.XmlConfigurator.Configure(new FileInfo(Logger._log4NetConfigurationPath));
-		}
-
-		private static readonly string _log4NetConfigurationPath = AppDomain.CurrentDomain.BaseDirectory + StringTable.FOOLzSYTZ7(15446);
-
-		private static readonly ILog logger = LogManager.GetLogger(StringTable.FOOLzSYTZ7(15478));
-	}
 }
