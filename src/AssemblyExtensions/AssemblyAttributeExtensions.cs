@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 
 namespace AssemblyExtensions
 {
@@ -9,7 +8,6 @@ namespace AssemblyExtensions
 	/// </summary>
 	internal static class AssemblyAttributeExtensions
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static TAttribute GetAssemblyAttribute<TAttribute>(this Assembly assembly) where TAttribute : Attribute
 		{
 			// Returns null when no attribute of that type exists; more than one throws

@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using scratch_link.Properties;
-using System.Runtime.CompilerServices;
 
 namespace scratch_link
 {

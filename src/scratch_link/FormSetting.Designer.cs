@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using Strings;
 
@@ -27,51 +26,44 @@ namespace scratch_link
 
     private Label labelMaximum;
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public FormSetting()
     {
       this.InitializeComponent();
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void trackBarRssi_Scroll(object sender, EventArgs e)
     {
       labelRssiValue.Text = this.trackBarRssi.Value.ToString() + StringTable.FOOLzSYTZ7(3388);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void buttonOk_Click(object sender, EventArgs e)
     {
       this.ResultRssi = (short)this.trackBarRssi.Value;
       this.Close();
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void buttonCancel_Click(object sender, EventArgs e)
     {
       this.Close();
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FormSetting_Shown(object sender, EventArgs e)
     {
-      short resultRssi = this.ResultRssi;
-      if (resultRssi < this.trackBarRssi.Minimum)
+      if (this.ResultRssi < this.trackBarRssi.Minimum)
       {
         this.trackBarRssi.Value = this.trackBarRssi.Minimum;
       }
-      else if (resultRssi > this.trackBarRssi.Maximum)
+      else if (this.ResultRssi > this.trackBarRssi.Maximum)
       {
         this.trackBarRssi.Value = this.trackBarRssi.Maximum;
       }
       else
       {
-        this.trackBarRssi.Value = (int)resultRssi;
+        this.trackBarRssi.Value = this.ResultRssi;
       }
       labelRssiValue.Text = this.trackBarRssi.Value.ToString() + StringTable.FOOLzSYTZ7(3388);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void Dispose(bool disposing)
     {
       if (disposing && this.components != null)
@@ -81,7 +73,6 @@ namespace scratch_link
       base.Dispose(disposing);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void InitializeComponent()
     {
       System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(scratch_link.FormSetting));
