@@ -31,15 +31,14 @@ namespace JsonRpcConverters
 
 		public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
 		{
-			JObject jobject = JObject.Load(reader);
+			JObject error = JObject.Load(reader);
 			// A missing "code" or "message" property gives a null token here, so reading throws
 			// instead of returning a partial exception.
-			int code = jobject[StringTable.FOOLzSYTZ7(15422)].ToObject<int>();
-			string message = jobject[StringTable.FOOLzSYTZ7(1830)].ToString();
-			JToken jtoken;
+			int code = error[StringTable.FOOLzSYTZ7(15422)].ToObject<int>();
+			string message = error[StringTable.FOOLzSYTZ7(1830)].ToString();
 			// Data is optional; an object or array value comes back as its JSON text, not as a
 			// structured value.
-			return new scratch_link.JsonRpcException(code, message, jobject.TryGetValue(StringTable.FOOLzSYTZ7(15434), out jtoken) ? jtoken.ToString() : null);
+			return new scratch_link.JsonRpcException(code, message, error.TryGetValue(StringTable.FOOLzSYTZ7(15434), out JToken data) ? data.ToString() : null);
 		}
 	}
 }
