@@ -100,14 +100,14 @@ namespace scratch_link
 
         public class BatchUploadResult
         {
-            public List<LogFileUploader.UploadResult> Results { get; set; } = new List<LogFileUploader.UploadResult>();
+            public List<UploadResult> Results { get; set; } = new List<UploadResult>();
 
             /// <summary>
             /// Both counts enumerate Results again on every read.
             /// </summary>
-            public int SuccessCount => this.Results.Count((LogFileUploader.UploadResult r) => r.Success);
+            public int SuccessCount => this.Results.Count(r => r.Success);
 
-            public int FailureCount => this.Results.Count((LogFileUploader.UploadResult r) => !r.Success);
+            public int FailureCount => this.Results.Count(r => !r.Success);
         }
 
         public class UploadProgress

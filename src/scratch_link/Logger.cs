@@ -9,9 +9,9 @@ namespace scratch_link
 	{
 		public static void Add(string info)
 		{
-			if (Logger.logger.IsInfoEnabled)
+			if (logger.IsInfoEnabled)
 			{
-				Logger.logger.Info(info);
+				logger.Info(info);
 			}
 		}
 
@@ -19,7 +19,7 @@ namespace scratch_link
 		{
 			// Until this runs, log4net has no appenders, so Add writes nothing. The path is based
 			// on the application directory, not the working directory.
-			log4net.Config.XmlConfigurator.Configure(new FileInfo(Logger._log4NetConfigurationPath));
+			log4net.Config.XmlConfigurator.Configure(new FileInfo(_log4NetConfigurationPath));
 		}
 
 		private static readonly string _log4NetConfigurationPath = AppDomain.CurrentDomain.BaseDirectory + StringTable.FOOLzSYTZ7(15446);
