@@ -364,7 +364,7 @@ namespace SerialBridge
 
             try
             {
-                // Annule le pump; la boucle doit détecter Cancel + Take() annulé.
+                // Cancels the pump; its loop sees the cancel and the cancelled Take().
                 this.writePumpCts?.Cancel();
             }
             catch { }
