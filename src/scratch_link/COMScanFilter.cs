@@ -25,13 +25,13 @@ namespace scratch_link
         internal COMScanFilter(JToken filter)
         {
             // The hard cast throws if the filter token is not a JSON object.
-            var filters = (JObject)filter;
+            var filterObject = (JObject)filter;
 
-            if (filters.TryGetValue(Resources.scanFilter_VID, out var value))
+            if (filterObject.TryGetValue(Resources.scanFilter_VID, out var value))
                 VID = value.ToString();
 
 
-            if (filters.TryGetValue(Resources.scanFilter_PID, out value))
+            if (filterObject.TryGetValue(Resources.scanFilter_PID, out value))
                 PID = value.ToString();
 
         }
